@@ -9,6 +9,8 @@ namespace Substance
 
     public class FileWrapper : System.IDisposable
     {
+        IntPtr m_cpp;
+
         public IntPtr ConstPointer()
         {
             return m_cpp;
