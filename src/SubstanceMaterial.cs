@@ -679,8 +679,8 @@ namespace Substance
               CreateDynamicField(field_id + "_Filename", field_label, field_label, value, null, null, group_index);
             else
             {
-              if (Fields.ContainsField(field_id))
-                Fields.Set(field_id, value);
+              if (Fields.ContainsField(field_id + "_Filename"))
+                Fields.Set(field_id + "_Filename", value);
             }
           }
         }
@@ -1394,9 +1394,9 @@ namespace Substance
           {
             switch (tg)
             {
-              // Disallow renders missing textures, then assigns them. Skip only assigns textures
-              // that are already cached. Any other mode leaves the simulation without textures.
-              case RenderTexture.TextureGeneration.Disallow:
+              // Allow renders missing textures, then assigns them. Skip only assigns textures
+              // that are already cached. Disallow leaves the simulation without textures.
+              case RenderTexture.TextureGeneration.Allow:
                 UpdateTextures(file_wrapper, simulatedMaterial);
                 break;
               case RenderTexture.TextureGeneration.Skip:
