@@ -99,11 +99,16 @@ namespace Substance
 
         /// <summary>
         /// The parameters must match Delegates.PROGRESSPROC exactly, because native code calls this
-        /// through the pointer registered in SetCppHooks. The body is empty, so engine progress
-        /// reported this way has no effect here.
+        /// through the pointer registered in SetCppHooks. Step 0 starts the status-bar meter, each
+        /// step updates it and step 100 hides it.
         /// </summary>
         internal static void OnProgress(int i, IntPtr s)
         {
+            if (0 == i)
+                ShowProgressBar();
+            UpdateShowProgress(i);
+            if (100 == i)
+                HideProgressBar();
         }
 
 
