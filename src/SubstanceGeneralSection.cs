@@ -353,9 +353,9 @@ namespace Substance
             m_combo_file.SelectedKey = first_file_name;
           }
 
-          // The graph row appears only when the archive has three or more graphs. Example: an
-          // archive with 2 graphs hides the row.
-          if (instances.Count > 2) // enough
+          // The graph row appears only when the archive has two or more graphs. Example: an
+          // archive with 1 graph hides the row.
+          if (instances.Count > 1) // enough
           {
             m_combo_instances.Visible = true;
             m_label_instance.Visible = true;
