@@ -18,7 +18,6 @@ namespace Rhino.Render.Fields
     public object MinValue { get; internal set; }
     public object MaxValue { get; internal set; }
     public int SectionId { get; internal set; }
-    public bool IsFilename { get; internal set; }
     public bool IsHiddenInAutoUI { get; set; }
 
     public object ValueAsObject() => m_value;
@@ -52,7 +51,6 @@ namespace Rhino.Render.Fields
       var field = Add(key, (object)value);
       field.Prompt = prompt;
       field.SectionId = sectionId;
-      field.IsFilename = true;
       return field;
     }
 

@@ -56,13 +56,6 @@ namespace Eto.Headless
     public Color DisabledTextColor { get; set; }
     public WrapMode Wrap { get; set; } = WrapMode.Word;
     public TextTrimming Trimming { get; set; }
-
-    /// <summary>Clicks the link, as a person would: only when it is enabled and visible.</summary>
-    public void PerformClick()
-    {
-      if (Enabled && Visible)
-        Callback.OnClick(Widget, EventArgs.Empty);
-    }
   }
 
   public class CheckBoxHandler : TextControlHandler<CheckBox, CheckBox.ICallback>, CheckBox.IHandler

@@ -49,9 +49,6 @@ namespace Eto.Headless
   /// </summary>
   public static class HeadlessExtensions
   {
-    /// <summary>Clicks the link (Eto has PerformClick on Button, not on LinkButton).</summary>
-    public static void PerformClick(this LinkButton link) => ((LinkButtonHandler)link.Handler).PerformClick();
-
     /// <summary>Whether the menu was shown (Show was called) and not closed since.</summary>
     public static bool IsShown(this ContextMenu menu) => ((ContextMenuHandler)menu.Handler).IsShown;
   }

@@ -7,15 +7,13 @@ using Eto.Forms;
 namespace Eto.Headless
 {
   /// <summary>
-  /// A context menu is never drawn: Show marks it shown (IsShown) until Close. Its items are kept;
+  /// A context menu is never drawn: Show marks it shown (IsShown). Its items are kept;
   /// a click on one is the item's PerformClick, which runs its Command.
   /// </summary>
   public class ContextMenuHandler : HeadlessHandler<ContextMenu, ContextMenu.ICallback>, ContextMenu.IHandler
   {
     public List<MenuItem> Items { get; } = new List<MenuItem>();
     public bool IsShown { get; private set; }
-    public int ShowCount { get; private set; }
-    public Control ShownRelativeTo { get; private set; }
     public ContextMenuSystemItems IncludeSystemItems { get; set; }
 
     public void AddMenu(int index, MenuItem item) => Items.Insert(index, item);
@@ -26,18 +24,6 @@ namespace Eto.Headless
     {
       Callback.OnOpening(Widget, EventArgs.Empty);
       IsShown = true;
-      ShowCount++;
-      ShownRelativeTo = relativeTo;
-    }
-
-    /// <summary>Dismisses the shown menu, as a person would.</summary>
-    public void Close()
-    {
-      if (!IsShown)
-        return;
-      Callback.OnClosing(Widget, EventArgs.Empty);
-      IsShown = false;
-      Callback.OnClosed(Widget, EventArgs.Empty);
     }
   }
 
