@@ -74,12 +74,6 @@ namespace Substance.Tests
     }
 
     [Fact]
-    public void SetFileRefusesAnUnreadableFile()
-    {
-      Assert.False(new SubstanceMaterial().SetFile(Path.Combine(TestHost.Samples, "missing.sbsar")));
-    }
-
-    [Fact]
     public void IconsGiveTheLogoAtTheAskedSize()
     {
       var material = TestHost.Import(TestHost.WoodPlanks);

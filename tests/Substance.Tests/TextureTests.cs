@@ -88,6 +88,17 @@ namespace Substance.Tests
     }
 
     [Fact]
+    public void ImageFieldReachesTheEngineAsAnEncodedImage()
+    {
+      var material = TestHost.Import(TestHost.WoodPlanks);
+      var image = Path.Combine(TestHost.Samples, "oak_grain.png");
+      material.Fields.Set("_1007_Filename", image);
+
+      var input = material.GraphInstance(material.FileWrapper(true)).FindInput("Grain Image");
+      Assert.Equal(image.GetHashCode() ^ File.GetLastWriteTimeUtc(image).GetHashCode(), SubstanceInterface.Input_ImageUserData(input.CppPointer));
+    }
+
+    [Fact]
     public void TextureHashIgnoresExcludedFields()
     {
       var material = TestHost.Import(TestHost.WoodPlanks);
