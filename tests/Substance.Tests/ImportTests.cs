@@ -74,6 +74,20 @@ namespace Substance.Tests
     }
 
     [Fact]
+    public void ArchiveStoredRelativeToTheDocumentIsFound()
+    {
+      var doc = Rhino.RhinoDoc.Create(Rhino.UnitSystem.Millimeters, Path.Combine(TestHost.Samples, "model.3dm"));
+      var material = new SubstanceMaterial();
+      Assert.True(material.SetFile(TestHost.WoodPlanks));
+      doc.AddRenderContent(material);
+
+      material.Fields.Set(SubstanceMaterial.tag_filename, "wood_planks.sbsar");
+      Assert.Equal(TestHost.WoodPlanks, material.FileWrapper(false).Source());
+      material.Fields.Set(SubstanceMaterial.tag_filename, "missing.sbsar");
+      Assert.Null(material.FileWrapper(false));
+    }
+
+    [Fact]
     public void IconsGiveTheLogoAtTheAskedSize()
     {
       var material = TestHost.Import(TestHost.WoodPlanks);
