@@ -36,7 +36,6 @@ namespace Rhino.DocObjects
   public class Material
   {
     public string Name { get; set; }
-    public bool IsPhysicallyBased => PhysicallyBased != null;
     public PhysicallyBasedMaterial PhysicallyBased { get; private set; }
 
     public void ToPhysicallyBased()
