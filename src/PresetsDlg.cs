@@ -20,7 +20,7 @@ namespace Substance
             this.Resizable = false;
             this.Result = false;
 
-            m_preset_lookup = new Dictionary<Int32, DropDown>();
+            m_preset_lookup = new Dictionary<(FileWrapper, int), DropDown>();
 
             InitializeControls();
             InitializeLayout();
@@ -61,16 +61,14 @@ namespace Substance
                     GraphInstance instance = file.InstanceAt(i);
                     if (null != instance)
                     {
-                        // This key must be built the same way as in InitializeLayout. Two
-                        // instances with the same file name and label share a key; Add there would
-                        // throw on the second one.
-                        int hash = file_name.GetHashCode();
-                        hash ^= instance.Description().Label().GetHashCode();
+                        // This key must be built the same way as in InitializeLayout: the file
+                        // and the instance's index in it.
+                        var key = (file, i);
                         // This call's result is unused.
                         instance.Description().Presets();
 
                         DropDown preset_dropdown = null;
-                        if( m_preset_lookup.ContainsKey(hash) && m_preset_lookup.TryGetValue(hash, out preset_dropdown) )
+                        if( m_preset_lookup.ContainsKey(key) && m_preset_lookup.TryGetValue(key, out preset_dropdown) )
                         {
                             string preset = preset_dropdown.SelectedKey;
                             // The first entry, "<Defaults>", means no preset is applied.
@@ -155,9 +153,7 @@ namespace Substance
                         }
                         else
                         {
-                            int hash_code = file_name.GetHashCode();
-                            hash_code ^= instance.Description().Label().GetHashCode();
-                            m_preset_lookup.Add(hash_code, group_selection_dropdown);
+                            m_preset_lookup.Add((file, i), group_selection_dropdown);
                         }
 
                         group_selection_dropdown.SelectedIndex = 0;
@@ -207,7 +203,7 @@ namespace Substance
         }
 
         private readonly string m_default_preset = "<Defaults>";
-        private Dictionary<Int32, DropDown> m_preset_lookup;
+        private Dictionary<(FileWrapper, int), DropDown> m_preset_lookup;
         private List<FileWrapper> m_files;
         private DropDown m_texture_size_combo;
         private Eto.Forms.LinkButton m_link_button;

@@ -56,9 +56,9 @@ namespace Substance
                     Rhino.RhinoApp.Wait();
                 }
 
-                // Result reads only after completion; an exception in Render is rethrown here,
-                // wrapped in an AggregateException.
-                if (render_task.Result)
+                // Result reads only after completion; a render that threw closes the dialog with
+                // false.
+                if (!render_task.IsFaulted && render_task.Result)
                 {
                     // The renderer is disposed when the using block ends, after the dialog has
                     // already been closed.

@@ -195,7 +195,6 @@ namespace Substance
         Spacing = new Size(0, 2)
       };
       m_core_table.Rows.Add(grid);
-      m_core_table.Rows.Add(tbl_seed);
       m_core_table.Rows.Add(new TableRow(new TableCell(m_check_embed, true)));
       // A null row takes up the remaining vertical space, keeping the rows above at their natural
       // height.
@@ -259,6 +258,7 @@ namespace Substance
         bool variable_seed_amount = false;
         bool variable_random = false;
         bool variable_embed_flag = false;
+        bool reference_set = false;
 
         // Sum of the source file sizes of every material counted below, shown in the embed
         // checkbox text.
@@ -285,10 +285,11 @@ namespace Substance
                 var filelen = doc_info.Length;
                 totallen += filelen;
 
-                // The first material sets the reference values. Later materials only compare
-                // against it, and each variable flag, once set, is never cleared.
-                if (count == 1)
+                // The first material with a graph sets the reference values. Later materials only
+                // compare against it, and each variable flag, once set, is never cleared.
+                if (!reference_set)
                 {
+                  reference_set = true;
                   texture_size = substanceMaterial.TextureSize;
                   texturesize_supported = graph_instance.SupportsTextureSize();
                   displacement = substanceMaterial.DisplacementAmount;
@@ -551,6 +552,9 @@ namespace Substance
 
     private void OnEmbedSbsarClicked(object sender, EventArgs e)
     {
+      // The indeterminate state only shows mixed flags; it has no value to apply.
+      if (m_check_embed.Checked == null)
+        return;
       UnregisterEvents();
       var newValue = (bool)(m_check_embed.Checked);
 

@@ -22,10 +22,10 @@ namespace Substance
     {
         /// <summary>
         /// Holds only materials that offer at least one real preset; disabled drop downs are never
-        /// added, so OK leaves those materials untouched. Keyed by material name, so two materials
-        /// with the same name across files would make Add throw.
+        /// added, so OK leaves those materials untouched. Keyed by file and material index, so
+        /// materials with the same name in different files keep their own drop downs.
         /// </summary>
-        private Dictionary<string, DropDown> m_preset_lookup;
+        private Dictionary<(int, int), DropDown> m_preset_lookup;
         private DropDown m_texture_size_combo = null;
         private LinkButton m_link_button = null;
         /// <summary>
@@ -49,8 +49,8 @@ namespace Substance
             Resizable = false;
             Result = false;//The dialog return value is whether or not the user canceled
 
-            //control <string, combobox> mapping for material presets
-            m_preset_lookup = new Dictionary<string, DropDown>();
+            //control <(file, material), combobox> mapping for material presets
+            m_preset_lookup = new Dictionary<(int, int), DropDown>();
 
             //Initialize the inputs controls
             InitializeControls();
@@ -94,8 +94,8 @@ namespace Substance
                 SubstanceWrapper.InputsSetTextureSize(m_pInputs, texure_size);
 
                 int file_count = SubstanceWrapper.InputsFileCount(m_pInputs);
-                // Walks files and materials in the same order as InitializeLayout so names resolve
-                // to the drop downs built there.
+                // Walks files and materials in the same order as InitializeLayout so the indexes
+                // resolve to the drop downs built there.
                 for (int file_i = 0; file_count > file_i; ++file_i)
                 {
                     IntPtr pFile = SubstanceWrapper.InputsFileAt(m_pInputs, file_i);
@@ -119,8 +119,8 @@ namespace Substance
                         DropDown control;
                         // The ContainsKey check is redundant with TryGetValue; either alone
                         // decides whether the material had a preset list.
-                        if (m_preset_lookup.ContainsKey(material_name)
-                            && m_preset_lookup.TryGetValue(material_name, out control))
+                        if (m_preset_lookup.ContainsKey((file_i, material_i))
+                            && m_preset_lookup.TryGetValue((file_i, material_i), out control))
                         {
                             string key = control.SelectedKey;
                             // The default sentinel maps to an empty preset name before crossing to
@@ -238,7 +238,7 @@ namespace Substance
                         }
                         else
                         {
-                            m_preset_lookup.Add(material_name, control);
+                            m_preset_lookup.Add((file_i, material_i), control);
                         }
 
                         // Starts every material on the sentinel, so OK without changes sends an

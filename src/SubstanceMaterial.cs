@@ -487,10 +487,9 @@ namespace Substance
             if (!IsBuildInField(field.Name))
             {
               var str = field.GetValue<string>();
-              // string.GetHashCode is stable within one process on .NET Framework, but it is not
-              // guaranteed to be stable across runs or platforms. A cache folder keyed on it may
-              // therefore not be found again in a later session.
-              crc = RhinoMath.CRC32(crc, str.GetHashCode());
+              // The text's UTF-8 bytes are hashed, not string.GetHashCode, so the cache folder
+              // keyed on it is found again in a later session.
+              crc = RhinoMath.CRC32(crc, System.Text.Encoding.UTF8.GetBytes(str));
             }
           }
         }
@@ -1112,7 +1111,7 @@ namespace Substance
           String old_path = old_folder + filename + @"_" + old_crc_string + @"_" + id + @".tiff";
           String new_path = new_folder + filename + @"_" + new_crc_string + @"_" + id + @".tiff";
 
-          System.IO.File.Copy(old_path, new_path);
+          System.IO.File.Copy(old_path, new_path, true);
         }
       }
 
@@ -1290,7 +1289,7 @@ namespace Substance
           if (texture != null)
           {
             var id = output.UserFriendlyId();
-            var bmp = texture.Bitmap();
+            using var bmp = texture.Bitmap();
             if (bmp != null)
             {
               String outputpath = destination_folder + filename + @"_" + crc_str + @"_" + id + @".tiff";
@@ -1340,13 +1339,13 @@ namespace Substance
 
         // Copying into the new hash folder lets a change that only touches excluded fields, such
         // as an output toggle or the displacement multiplier, reuse the images already rendered.
-        // File.Copy throws if a destination file already exists.
+        // Images left in the new folder by an earlier partial render are overwritten.
         CopyRenderedImages(file_wrapper, prev_texture_crc, new_texture_crc);
       }
 
       var file_wrappers = new List<FileWrapper> { file_wrapper };
-      // The render always runs, even when the cached images were copied; missing_images tells the
-      // renderer whether new bitmaps are needed.
+      // The render always runs, even when the cached images were copied; missing_images forces
+      // every output to be rendered again, else only outputs whose inputs changed are rendered.
       var success = Renderer.Render(false, file_wrappers, missing_images, ref output_crc, ref texture_crc);
       if (!success)
         return false;

@@ -505,9 +505,9 @@ namespace Substance
         // Use to compare file versions in different sessions.  This is not a change indicator but stability indicator
         static public int ComputeFileHash(string file_name)
         {
-            // String.GetHashCode is not guaranteed stable between processes or runtimes, so this
-            // value is only reliable within one configuration.
-            return file_name.GetHashCode() ^ System.IO.File.GetLastWriteTimeUtc(file_name).GetHashCode();
+            // The name is hashed with CRC32 of its UTF-8 bytes, which, unlike String.GetHashCode,
+            // gives the same value in every process and runtime.
+            return (int)Rhino.RhinoMath.CRC32(0, System.Text.Encoding.UTF8.GetBytes(file_name)) ^ System.IO.File.GetLastWriteTimeUtc(file_name).GetHashCode();
         }
 
         static public string ComputeFileHashAsString(string file_name)

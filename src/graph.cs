@@ -493,7 +493,7 @@ namespace Substance
           IntPtr ptr = IntPtr.Zero;
           try
           {
-            var image = new Eto.Drawing.Bitmap(s);
+            using var image = new Eto.Drawing.Bitmap(s);
             // The image is always re-encoded as JPEG before being handed to the engine, whatever
             // the source file's format.
             var buffer = image.ToByteArray(Eto.Drawing.ImageFormat.Jpeg);

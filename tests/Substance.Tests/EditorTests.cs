@@ -110,6 +110,10 @@ namespace Substance.Tests
 
       var embed = Open("Advanced Settings", wood, metal).Children.OfType<CheckBox>().Single();
       Assert.Null(embed.Checked);
+      embed.Checked = false;
+      embed.Checked = true;
+      embed.Checked = null; // a third click back to the mixed state changes nothing
+      Assert.True(wood.EmbedSbsar && metal.EmbedSbsar);
       var size = new FileInfo(TestHost.WoodPlanks).Length + new FileInfo(TestHost.TwoGraphs).Length;
       Assert.Equal(string.Format("Embed 2 SBSAR files ({0} KB)", (int)System.Math.Round(size / 1024.0)), embed.Text);
     }
@@ -120,6 +124,7 @@ namespace Substance.Tests
       var material = TestHost.Import(TestHost.WoodPlanks);
       var advanced = Open("Advanced Settings", material);
       var numbers = advanced.Children.OfType<NumericUpDownWithUnitParsing>().ToList();
+      Assert.Same(numbers[0].Parent, numbers[1].Parent.Parent); // the seed row stays in the grid
 
       advanced.Children.OfType<DropDown>().Single().SelectedKey = "2048";
       Assert.Equal(2048, material.TextureSize);
@@ -160,15 +165,17 @@ namespace Substance.Tests
     {
       using (var wood = new FileWrapper(TestHost.WoodPlanks))
       using (var two = new FileWrapper(TestHost.TwoGraphs))
+      using (var wood_again = new FileWrapper(TestHost.WoodPlanks)) // same file name and graph label
       {
-        Assert.True(wood.Open() && two.Open());
-        var files = new List<FileWrapper> { wood, two };
+        Assert.True(wood.Open() && two.Open() && wood_again.Open());
+        var files = new List<FileWrapper> { wood, two, wood_again };
         var dialog = new PresetsDlg(files);
         var preset_lists = dialog.Children.OfType<DropDown>().Where(l => l.Items[0].Text == "<Defaults>").ToList();
-        Assert.Equal(new[] { true, true, false }, preset_lists.Select(l => l.Enabled)); // "Rough Stone" has no presets
+        Assert.Equal(new[] { true, true, false, true }, preset_lists.Select(l => l.Enabled)); // "Rough Stone" has no presets
 
         Assert.True(ShowPresetsDialog(files, "Walnut", "512", true));
         Assert.Equal("0.3,0.18,0.1", wood.InstanceAt(0).FindInput("Wood Colour").GetValue());
+        Assert.Equal("0.55,0.35,0.2", wood_again.InstanceAt(0).FindInput("Wood Colour").GetValue()); // its own list kept the defaults
         Assert.Equal(new[] { 512, 512, 512 }, new[] { wood.InstanceAt(0), two.InstanceAt(0), two.InstanceAt(1) }.Select(i => i.TextureSize));
       }
     }

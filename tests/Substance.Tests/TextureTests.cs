@@ -78,6 +78,7 @@ namespace Substance.Tests
       var files = material.FilesToEmbed.ToList();
       Assert.Equal(TestHost.WoodPlanks, files[0]);
       Assert.Equal(8, files.Count);
+      var first_image = files[1];
 
       // The embed flag is part of the texture hash: the images are copied into the new folder.
       material.EmbedSbsar = false;
@@ -85,6 +86,12 @@ namespace Substance.Tests
       files = material.FilesToEmbed.ToList();
       Assert.Equal(7, files.Count);
       Assert.All(files, f => Assert.True(f.EndsWith(".tiff") && File.Exists(f)));
+
+      // Back to the first folder after one of its images went: the copy overwrites the others.
+      File.Delete(first_image);
+      material.EmbedSbsar = true;
+      Simulate(material, RenderTexture.TextureGeneration.Allow);
+      Assert.True(File.Exists(first_image));
     }
 
     [Fact]
@@ -95,7 +102,9 @@ namespace Substance.Tests
       material.Fields.Set("_1007_Filename", image);
 
       var input = material.GraphInstance(material.FileWrapper(true)).FindInput("Grain Image");
-      Assert.Equal(image.GetHashCode() ^ File.GetLastWriteTimeUtc(image).GetHashCode(), SubstanceInterface.Input_ImageUserData(input.CppPointer));
+      // The image's hash is its name's CRC32, the same in every process, and its write time.
+      var hash = (int)RhinoMath.CRC32(0, System.Text.Encoding.UTF8.GetBytes(image)) ^ File.GetLastWriteTimeUtc(image).GetHashCode();
+      Assert.Equal(hash, SubstanceInterface.Input_ImageUserData(input.CppPointer));
     }
 
     [Fact]
