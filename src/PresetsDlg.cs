@@ -55,7 +55,6 @@ namespace Substance
             int new_size = int.Parse(m_texture_size_combo.SelectedKey);
             foreach (FileWrapper file in m_files)
             {
-                string file_name = Path.GetFileName(file.Source());
                 for (int i = 0, c = file.InstanceCount(); i < c; ++i)
                 {
                     GraphInstance instance = file.InstanceAt(i);
@@ -123,7 +122,6 @@ namespace Substance
 
             foreach (FileWrapper file in m_files)
             {
-                string file_name = Path.GetFileName(file.Source());
                 for (int i = 0, c = file.InstanceCount(); i < c; ++i)
                 {
                     GraphInstance instance = file.InstanceAt(i);

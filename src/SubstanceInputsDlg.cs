@@ -115,7 +115,6 @@ namespace Substance
                             continue;
                         }
 
-                        string material_name = SubstanceWrapper.InputsMaterialName(pMaterial);
                         DropDown control;
                         // The ContainsKey check is redundant with TryGetValue; either alone
                         // decides whether the material had a preset list.
