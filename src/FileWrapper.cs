@@ -75,13 +75,13 @@ namespace Substance
         {
             if (m_cpp != IntPtr.Zero)
             {
-                IntPtr graph_instances = Substance.SubstanceInterface.File_GraphInstance_GetAt(m_cpp, index);
-                if (IntPtr.Zero == graph_instances)
+                IntPtr graph_instance = Substance.SubstanceInterface.File_GraphInstance_GetAt(m_cpp, index);
+                if (IntPtr.Zero == graph_instance)
                 {
                     return null;
                 }
 
-                return new GraphInstance(graph_instances);
+                return new GraphInstance(graph_instance);
             }
             return null;
         }

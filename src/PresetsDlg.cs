@@ -129,32 +129,32 @@ namespace Substance
                     {
                         string instance_name = instance.Description().Label();
 
-                        DropDown group_selection_dropdown = new DropDown();
+                        DropDown preset_dropdown = new DropDown();
 
                         groupLayout.Rows.Add(new Eto.Forms.TableRow(new Eto.Forms.TableCell[]
                         {
                             new TableCell(new Label { Text = instance_name }, false),
-                            new TableCell(group_selection_dropdown, false),
+                            new TableCell(preset_dropdown, false),
                         }));
                         
-                        group_selection_dropdown.Items.Add(m_default_preset);
+                        preset_dropdown.Items.Add(m_default_preset);
 
                         foreach (Preset preset_it in instance.Description().Presets())
                         {
-                            group_selection_dropdown.Items.Add(preset_it.Label());
+                            preset_dropdown.Items.Add(preset_it.Label());
                         }
                         // Only the default entry means the instance has no presets. Its dropdown
                         // is disabled and left out of the lookup, so OnOkClick skips it.
-                        if( 1 == group_selection_dropdown.Items.Count )
+                        if( 1 == preset_dropdown.Items.Count )
                         {
-                            group_selection_dropdown.Enabled = false;
+                            preset_dropdown.Enabled = false;
                         }
                         else
                         {
-                            m_preset_lookup.Add((file, i), group_selection_dropdown);
+                            m_preset_lookup.Add((file, i), preset_dropdown);
                         }
 
-                        group_selection_dropdown.SelectedIndex = 0;
+                        preset_dropdown.SelectedIndex = 0;
                     }
                 }
             }

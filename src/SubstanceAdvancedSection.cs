@@ -281,8 +281,8 @@ namespace Substance
               if (graph_instance != null)
               {
                 // The size comes from the material's source file on disk.
-                var doc_info = new System.IO.FileInfo(file_wrapper.Source());
-                var filelen = doc_info.Length;
+                var file_info = new System.IO.FileInfo(file_wrapper.Source());
+                var filelen = file_info.Length;
                 totallen += filelen;
 
                 // The first material with a graph sets the reference values. Later materials only
@@ -539,11 +539,11 @@ namespace Substance
 
     private void OnRandomSeedClicked(object sender, EventArgs e)
     {
-      var otherRand = new System.Random();
+      var random = new System.Random();
 
       // Next returns a value from 0 up to int.MaxValue - 1, which stays within the field's
       // MinValue of 0.
-      var newValue = otherRand.Next();
+      var newValue = random.Next();
       // Events stay registered here, so setting the value goes through the seed field's change
       // handler, which applies it to the selection.
       m_edit_randomseed.Value = newValue;

@@ -75,7 +75,7 @@ namespace Substance
     {
       // Both icons are forced to 64x64 so the two rows line up.
       Icon substance_icon = Icon.FromResource("Substance.Resources.Substance.ico").WithSize(64, 64);
-      Icon substace_source_icon = Icon.FromResource("Substance.Resources.Substance_Source.ico").WithSize(64, 64);
+      Icon substance_source_icon = Icon.FromResource("Substance.Resources.Substance_Source.ico").WithSize(64, 64);
 
       // The null rows above and below center the link vertically beside the icon.
       TableLayout right = new TableLayout()
@@ -111,7 +111,7 @@ namespace Substance
             new TableCell(right)
           ),
           new TableRow(
-            new TableCell(substace_source_icon),
+            new TableCell(substance_source_icon),
             new TableCell(right_link)
           ),
           null

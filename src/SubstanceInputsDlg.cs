@@ -90,8 +90,8 @@ namespace Substance
             {
                 // Parse cannot fail here because every item key is one of the four numeric strings
                 // added above.
-                int texure_size = int.Parse(m_texture_size_combo.SelectedKey);
-                SubstanceWrapper.InputsSetTextureSize(m_pInputs, texure_size);
+                int texture_size = int.Parse(m_texture_size_combo.SelectedKey);
+                SubstanceWrapper.InputsSetTextureSize(m_pInputs, texture_size);
 
                 int file_count = SubstanceWrapper.InputsFileCount(m_pInputs);
                 // Walks files and materials in the same order as InitializeLayout so the indexes

@@ -67,7 +67,7 @@ namespace Substance
     /// Fields listed here belong to the material itself, not to graph inputs. They survive
     /// RemoveAllFields, are never pushed into the graph, and are not copied from an old field set.
     /// </summary>
-    static bool IsBuildInField(string name)
+    static bool IsBuiltInField(string name)
     {
       if (0 == String.Compare(tag_filename, name))
         return true;
@@ -211,7 +211,7 @@ namespace Substance
             // A value is carried over only when a field of the same name still exists, and only
             // for float, int, color and bool. Strings such as image file names fall back to the
             // new graph's defaults.
-            if (!IsBuildInField(field.Name) && Fields.ContainsField(field.Name))
+            if (!IsBuiltInField(field.Name) && Fields.ContainsField(field.Name))
             {
               object field_value = field.ValueAsObject();
               if (field_value != null)
@@ -304,14 +304,14 @@ namespace Substance
       var list_of_fields_to_remove = new List<string>();
 
       // move all fields we want to remove
-      var enumarator = Fields.GetEnumerator();
-      while (enumarator.MoveNext())
+      var enumerator = Fields.GetEnumerator();
+      while (enumerator.MoveNext())
       {
-        var field = enumarator.Current;
-        if (!IsBuildInField(field.Name))
+        var field = enumerator.Current;
+        if (!IsBuiltInField(field.Name))
           list_of_fields_to_remove.Add(field.Name);
       }
-      enumarator.Dispose();
+      enumerator.Dispose();
       // now remove them
       foreach (var field in list_of_fields_to_remove)
         Fields.RemoveField(field);
@@ -483,8 +483,8 @@ namespace Substance
           // only non-built-in ones, mainly image input file names, are hashed.
           if (type == typeof(string))
           {
-            // exclude build in strings e.g. filename, they should not influence crc
-            if (!IsBuildInField(field.Name))
+            // exclude built-in strings e.g. filename, they should not influence crc
+            if (!IsBuiltInField(field.Name))
             {
               var str = field.GetValue<string>();
               // The text's UTF-8 bytes are hashed, not string.GetHashCode, so the cache folder
@@ -692,17 +692,16 @@ namespace Substance
       var outputs = instance.TexturedOutputs(true);
       foreach (var output in outputs)
       {
-        // The field stores whether the output is enabled, despite the variable's name;
-        // AssignToSimulation reads it as the texture's Enabled state.
-        bool exclude = output.Enabled;
+        // AssignToSimulation reads the field as the texture's Enabled state.
+        bool enabled = output.Enabled;
         string field_name = tag_exclude_crc + output.Id().ToString();
         string field_label = output.Label();
         if (create)
-          CreateDynamicField(field_name, field_label, field_label, exclude, null, null, textures_group_index);
+          CreateDynamicField(field_name, field_label, field_label, enabled, null, null, textures_group_index);
         else
         {
           if (Fields.ContainsField(field_name))
-            Fields.Set(field_name, exclude);
+            Fields.Set(field_name, enabled);
         }
       }
 
@@ -746,7 +745,7 @@ namespace Substance
       foreach (var field in Fields)
       {
         string field_name = field.Name;
-        if (IsBuildInField(field_name))
+        if (IsBuiltInField(field_name))
           continue;
 
         GraphInput fi = inputs.Find(x => x.IdAsStringWithPrefix() == field_name);
@@ -1167,11 +1166,11 @@ namespace Substance
               // The displacement multiplier is scaled by the graph's physical depth when one is
               // given, then treated as centimetres and converted to model units. For example, 2 ×
               // 0.5 depth = 1 cm, which becomes 10 in a millimetre model.
-              float foo = DisplacementAmount;
+              float displacement_amount = DisplacementAmount;
               float width, height, depth;
               instance.Description().PhysicalSize(out width, out height, out depth);
               if (depth > 0)
-                foo *= depth;
+                displacement_amount *= depth;
 
               RhinoDoc doc = DocumentAssoc ?? RhinoDoc.ActiveDoc;
               if (doc != null)
@@ -1182,7 +1181,7 @@ namespace Substance
                 var blend_constant_A4 = 0.0;
                 var blend_constant_B = 0.0;
                 texture.GetAlphaBlendValues(out blend_constant_A1, out blend_constant_A2, out blend_constant_A3, out blend_constant_A4, out blend_constant_B);
-                blend_constant_A1 = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem) * foo;
+                blend_constant_A1 = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem) * displacement_amount;
                 texture.SetAlphaBlendValues(blend_constant_A1, blend_constant_A2, blend_constant_A3, blend_constant_A4, blend_constant_B);
               }
             }
@@ -1217,7 +1216,7 @@ namespace Substance
     }
 
 
-    static bool SaveAsUncrompressedTiff(string path, Bitmap bmp)
+    static bool SaveAsUncompressedTiff(string path, Bitmap bmp)
     {
       ImageCodecInfo myImageCodecInfo;
       System.Drawing.Imaging.Encoder myEncoder;

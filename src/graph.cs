@@ -702,7 +702,7 @@ namespace Substance
     //
     // FUNCTIONS
     //
-    public ChannelOrders ChanelOrder()
+    public ChannelOrders ChannelOrder()
     {
       int order = Texture_ChannelOrder(m_cpp);
       if (0 == order) return ChannelOrders.Unset;
