@@ -329,22 +329,21 @@ namespace Substance
 
         #region GraphInstance
 
-        public static IntPtr GraphInstance_Description(IntPtr pDesc) 
-            { return SubstanceInterface.Substance_GraphInstance_Description(pDesc); }
+        public static IntPtr GraphInstance_Description(IntPtr pGraphInstance) 
+            { return SubstanceInterface.Substance_GraphInstance_Description(pGraphInstance); }
 
         /// <summary>
-        /// Despite the parameter name, this takes a graph instance handle, the same kind returned
-        /// by File_GraphInstance_GetAt.
+        /// Takes a graph instance handle, the same kind returned by File_GraphInstance_GetAt.
         /// </summary>
-        public static int GraphInstance_InputCount(IntPtr pPresets) 
-            { return SubstanceInterface.Substance_GraphInstance_InputCount(pPresets); }
+        public static int GraphInstance_InputCount(IntPtr pGraphInstance) 
+            { return SubstanceInterface.Substance_GraphInstance_InputCount(pGraphInstance); }
 
         /// <summary>
         /// Retrieves all the inputs that exist in the graph / material node
         /// Returns inputs (Substance_Input)
         /// </summary>
-        public static IntPtr GraphInstance_InputGetAt(IntPtr pPresets, int index) 
-            { return SubstanceInterface.Substance_GraphInstance_InputGetAt(pPresets, index); }
+        public static IntPtr GraphInstance_InputGetAt(IntPtr pGraphInstance, int index) 
+            { return SubstanceInterface.Substance_GraphInstance_InputGetAt(pGraphInstance, index); }
 
         #endregion GraphInstance
 
@@ -373,8 +372,8 @@ namespace Substance
         /// <summary>
         /// Returns the id of the input
         /// </summary>
-        public static uint Input_Id(IntPtr pOutput) 
-            { return SubstanceInterface.Substance_Input_Id(pOutput); }
+        public static uint Input_Id(IntPtr pInput) 
+            { return SubstanceInterface.Substance_Input_Id(pInput); }
 
         public static void Input_Reset(IntPtr pInput) 
         { 
@@ -513,11 +512,11 @@ namespace Substance
 
         #region Image
 
-        public static int Output_ImageCount(IntPtr pImage) 
-            { return SubstanceInterface.Substance_Output_ImageCount(pImage); }
+        public static int Output_ImageCount(IntPtr pOutput) 
+            { return SubstanceInterface.Substance_Output_ImageCount(pOutput); }
 
-        public static IntPtr Output_ImageAt(IntPtr pImage, int index) 
-            { return SubstanceInterface.Substance_Output_ImageAt(pImage, index); }
+        public static IntPtr Output_ImageAt(IntPtr pOutput, int index) 
+            { return SubstanceInterface.Substance_Output_ImageAt(pOutput, index); }
 
         public static int Image_BufferSize(IntPtr pImage) 
             { return SubstanceInterface.Substance_Image_BufferSize(pImage); }
@@ -600,26 +599,26 @@ namespace Substance
 
         #region GraphInstance
 
-        public static int GraphInstance_OutputCount(IntPtr pOutput) 
+        public static int GraphInstance_OutputCount(IntPtr pGraphInstance) 
         { 
-            return SubstanceInterface.Substance_GraphInstance_OutputCount(pOutput); 
+            return SubstanceInterface.Substance_GraphInstance_OutputCount(pGraphInstance); 
         }
 
-        public static IntPtr GraphInstance_OutputGetAt(IntPtr pOutput, int index)
+        public static IntPtr GraphInstance_OutputGetAt(IntPtr pGraphInstance, int index)
         {
-            return SubstanceInterface.Substance_GraphInstance_OutputGetAt(pOutput, index);
+            return SubstanceInterface.Substance_GraphInstance_OutputGetAt(pGraphInstance, index);
         }
 
         /// <summary>
         /// Textured outputs are a subset of all outputs, so indexes from this count must only be
         /// used with GraphInstance_TexturedOutputGetAt, never with GraphInstance_OutputGetAt.
         /// </summary>
-        public static int GraphInstance_TexturedOutputCount(IntPtr pOutput) 
-            { return SubstanceInterface.Substance_GraphInstance_TexturedOutputCount(pOutput); }
+        public static int GraphInstance_TexturedOutputCount(IntPtr pGraphInstance) 
+            { return SubstanceInterface.Substance_GraphInstance_TexturedOutputCount(pGraphInstance); }
 
-        public static IntPtr GraphInstance_TexturedOutputGetAt(IntPtr pOutput, int index)
+        public static IntPtr GraphInstance_TexturedOutputGetAt(IntPtr pGraphInstance, int index)
         {
-            return SubstanceInterface.Substance_GraphInstance_TexturedOutputGetAt(pOutput, index);
+            return SubstanceInterface.Substance_GraphInstance_TexturedOutputGetAt(pGraphInstance, index);
         }
 
         #endregion GraphInstance
@@ -770,10 +769,10 @@ namespace Substance
         internal static extern IntPtr Substance_GraphInstance_Description(IntPtr pGraphInstance);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int Substance_GraphInstance_InputCount(IntPtr pPresets);
+        internal static extern int Substance_GraphInstance_InputCount(IntPtr pGraphInstance);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern IntPtr Substance_GraphInstance_InputGetAt(IntPtr pPresets, int index);
+        internal static extern IntPtr Substance_GraphInstance_InputGetAt(IntPtr pGraphInstance, int index);
         #endregion GraphInstance
 
         #region Input
@@ -788,7 +787,7 @@ namespace Substance
         internal static extern void Substance_Input_UserFriendlyId(IntPtr pInput, IntPtr pStringHolder);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern uint Substance_Input_Id(IntPtr pOutput);
+        internal static extern uint Substance_Input_Id(IntPtr pInput);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
         internal static extern void Substance_Input_Reset(IntPtr pInput);
@@ -926,16 +925,16 @@ namespace Substance
         #region GraphInstance
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int Substance_GraphInstance_OutputCount(IntPtr pOutput);
+        internal static extern int Substance_GraphInstance_OutputCount(IntPtr pGraphInstance);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern IntPtr Substance_GraphInstance_OutputGetAt(IntPtr pOutput, int index);
+        internal static extern IntPtr Substance_GraphInstance_OutputGetAt(IntPtr pGraphInstance, int index);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern int Substance_GraphInstance_TexturedOutputCount(IntPtr pOutput);
+        internal static extern int Substance_GraphInstance_TexturedOutputCount(IntPtr pGraphInstance);
 
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern IntPtr Substance_GraphInstance_TexturedOutputGetAt(IntPtr pOutput, int index);
+        internal static extern IntPtr Substance_GraphInstance_TexturedOutputGetAt(IntPtr pGraphInstance, int index);
         #endregion GraphInstance
         
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]

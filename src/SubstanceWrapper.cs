@@ -425,12 +425,9 @@ namespace Substance
             return Marshal.PtrToStringAnsi(sz_ptr);
         }
 
-        /// <summary>
-        /// The first argument is a material handle, matching the import, despite its name.
-        /// </summary>
-        public static bool InputsSelectPreset(IntPtr pPreset, string preset)
+        public static bool InputsSelectPreset(IntPtr pMaterial, string preset)
         {
-            return SubstanceWrapper.SubstanceInputsSelectPreset(pPreset, preset);
+            return SubstanceWrapper.SubstanceInputsSelectPreset(pMaterial, preset);
         }
         #endregion
 
