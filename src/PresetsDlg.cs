@@ -63,11 +63,9 @@ namespace Substance
                         // This key must be built the same way as in InitializeLayout: the file
                         // and the instance's index in it.
                         var key = (file, i);
-                        // This call's result is unused.
-                        instance.Description().Presets();
 
                         DropDown preset_dropdown = null;
-                        if( m_preset_lookup.ContainsKey(key) && m_preset_lookup.TryGetValue(key, out preset_dropdown) )
+                        if( m_preset_lookup.TryGetValue(key, out preset_dropdown) )
                         {
                             string preset = preset_dropdown.SelectedKey;
                             // The first entry, "<Defaults>", means no preset is applied.

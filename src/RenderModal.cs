@@ -24,9 +24,7 @@ namespace Substance
             Size = new Eto.Drawing.Size(1, 1);
             Location = new Point(0, 0);
             this.WindowState = WindowState.Normal;
-            Eto.Forms.WindowStyle style = new Eto.Forms.WindowStyle();
-            style |= Eto.Forms.WindowStyle.None;
-            this.WindowStyle = style;
+            this.WindowStyle = Eto.Forms.WindowStyle.None;
             this.Resizable = false;
             this.Result = false;
 

@@ -219,7 +219,7 @@ namespace Substance
       // handlers while it runs.
       UnregisterEvents();
 
-      var selection = RenderContentSelectionForRead as RenderContentCollection;
+      var selection = RenderContentSelectionForRead;
       if (selection != null)
       {
         var iter = selection.Iterator();
@@ -241,7 +241,7 @@ namespace Substance
     void DisplayData()
     {
       UnregisterEvents();
-      var selection = RenderContentSelectionForRead as RenderContentCollection;
+      var selection = RenderContentSelectionForRead;
       if (selection != null)
       {
         int count = 0;
@@ -448,7 +448,7 @@ namespace Substance
       // The key is one of the items added in InitializeComponents, from 512 to 4096.
       int selectedSize = int.Parse(m_texture_size_combo.SelectedKey);
 
-      var selection = RenderContentSelectionForWrite as RenderContentCollection;
+      var selection = RenderContentSelectionForWrite;
       if (selection != null)
       {
         // One undo record covers the change to every selected material. The commit sits inside it
@@ -476,7 +476,7 @@ namespace Substance
       UnregisterEvents();
       var newValue = (float)(m_edit_displacement.Value);
 
-      var selection = RenderContentSelectionForWrite as RenderContentCollection;
+      var selection = RenderContentSelectionForWrite;
       if (selection != null)
       {
         using (new UndoRecord("Displacement (Substance)", ViewModel))
@@ -513,7 +513,7 @@ namespace Substance
       // Convert.ToInt32 rounds the double to the nearest integer.
       var newValue = Convert.ToInt32(m_edit_randomseed.Value);
 
-      var selection = RenderContentSelectionForWrite as RenderContentCollection;
+      var selection = RenderContentSelectionForWrite;
       if (selection != null)
       {
         using (new UndoRecord("Random seed (Substance)", ViewModel))
@@ -558,7 +558,7 @@ namespace Substance
       UnregisterEvents();
       var newValue = (bool)(m_check_embed.Checked);
 
-      var selection = RenderContentSelectionForWrite as RenderContentCollection;
+      var selection = RenderContentSelectionForWrite;
       if (selection != null)
       {
         using (new UndoRecord("Embed (Substance)", ViewModel))

@@ -555,12 +555,10 @@ namespace Substance
       }
     }
 
-    private void OnPresetClicked(String s)
+    private void OnPresetClicked(String preset)
     {
       UnregisterEvents();
       {
-        String preset = s;
-
         RenderContentCollection renders = RenderContentSelectionForWrite;
         if (null != renders)
         {

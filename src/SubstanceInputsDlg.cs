@@ -104,8 +104,6 @@ namespace Substance
                         continue;
                     }
 
-                    // File name is read but not used below.
-                    string file_name = Path.GetFileName(SubstanceWrapper.InputsFileName(pFile));
                     int material_count = SubstanceWrapper.InputsMaterialCount(pFile);
                     for (int material_i = 0; material_count > material_i; ++material_i)
                     {
@@ -116,10 +114,8 @@ namespace Substance
                         }
 
                         DropDown control;
-                        // The ContainsKey check is redundant with TryGetValue; either alone
-                        // decides whether the material had a preset list.
-                        if (m_preset_lookup.ContainsKey((file_i, material_i))
-                            && m_preset_lookup.TryGetValue((file_i, material_i), out control))
+                        // TryGetValue decides whether the material had a preset list.
+                        if (m_preset_lookup.TryGetValue((file_i, material_i), out control))
                         {
                             string key = control.SelectedKey;
                             // The default sentinel maps to an empty preset name before crossing to

@@ -451,9 +451,6 @@ namespace Substance
         /// <param name="pDesc">the IntPtr pointing to the referenced graph description.</param>
         public static void GraphDescription_PhysicalSize(IntPtr pDesc, ref float x, ref float y, ref float z)
         {
-            // These values are overwritten by the out parameters below. Zeroing them first
-            // satisfies the compiler's definite-assignment rule for the ref parameters.
-            x = 0; y = 0; z = 0;
             SubstanceInterface.Substance_GraphDescription_PhysicalSize(pDesc, out x, out y, out z);
         }
 

@@ -427,8 +427,7 @@ namespace Substance
       if (!SelectFileDlg(ref filename))
         return false;
 
-      var r = SetFile(filename);
-      return r;
+      return SetFile(filename);
     }
 
     public uint CalculateTextureHash()
@@ -645,7 +644,7 @@ namespace Substance
             {
               // Toggle buttons are stored as bool fields; any positive integer counts as on, and
               // the value is written back as 1 or 0 in PushInputFieldsToSubstance.
-              var switchval = (ival > 0) ? true : false;
+              var switchval = ival > 0;
 
               if (create)
                 CreateDynamicField(field_id, field_label, field_label, switchval, null, null, group_index);
@@ -1197,10 +1196,7 @@ namespace Substance
 
     bool ImagesAvailable(FileWrapper file_wrapper, uint texture_crc)
     {
-      // doc is not used by the check below; availability depends only on the files existing at the
-      // expected paths.
-      var doc = (DocumentAssoc == null) ? RhinoDoc.ActiveDoc : DocumentAssoc;
-
+      // Availability depends only on the files existing at the expected paths.
       var image_paths = RenderedImages(file_wrapper, texture_crc);
       foreach (string image_path in image_paths)
       {
@@ -1319,13 +1315,13 @@ namespace Substance
 
       Stopwatch sw = null;
 
-      var texture_crc = (uint)0;
-      var output_crc = (uint)0;
+      uint texture_crc = 0;
+      uint output_crc = 0;
       var prev_texture_crc = this.PreviousTextureCrc;
 
       // The check uses the previous hash, not the current one: it asks whether an earlier render
       // can be copied instead of rendered again.
-      var missing_images = ImagesAvailable(file_wrapper, prev_texture_crc) ? false : true;
+      var missing_images = !ImagesAvailable(file_wrapper, prev_texture_crc);
 
       if (!missing_images)
       {

@@ -192,7 +192,7 @@ namespace Substance
                 return "";
             }
 
-            return Marshal.PtrToStringAnsi(sz_preset);;
+            return Marshal.PtrToStringAnsi(sz_preset);
         }
 
         public static int ImageCount(System.IntPtr pMaterial)
@@ -311,7 +311,7 @@ namespace Substance
                 return "";
             }
 
-            return Marshal.PtrToStringAnsi(pSz); ;
+            return Marshal.PtrToStringAnsi(pSz);
         }
 
         public static int ImageChannel(System.IntPtr pImage)
@@ -518,9 +518,6 @@ namespace Substance
                         return StatusBar.ShowProgressMeter(0, 100, "Substance - Rendering", true, true);
                     });
                 }
-
-                // The message is read but not used.
-                string msg = Marshal.PtrToStringAnsi(s);
 
                 Application.Instance.Invoke(() =>
                 {

@@ -229,7 +229,6 @@ namespace Substance
       if (at >= 0)
       {
         // Replace empty group name with the name of the graph instance.
-        Description();
         groups[at] = Description().Label();
       }
 
