@@ -175,8 +175,8 @@ namespace Substance
 
 
       // lookup package url first
-      var pu = GraphInstanceFieldValue();
-      var idx = file_wrapper.InstanceLookup(pu);
+      var package_url = GraphInstanceFieldValue();
+      var idx = file_wrapper.InstanceLookup(package_url);
       if (idx < 0)
       {
         idx = 0;
@@ -442,10 +442,10 @@ namespace Substance
         if (field.Name.StartsWith(SubstanceMaterial.tag_exclude_crc))
           continue;
 
-        var fiv = field.ValueAsObject();
-        if (fiv != null)
+        var field_value = field.ValueAsObject();
+        if (field_value != null)
         {
-          var type = fiv.GetType();
+          var type = field_value.GetType();
           if (type == typeof(float))
           {
             float v = field.GetValue<float>();
@@ -836,12 +836,12 @@ namespace Substance
     {
       get
       {
-        var lf = new List<string>();
+        var files = new List<string>();
         if (EmbedSbsar)
         {
           var sbsfilename = "";
           if (this.Fields.TryGetValue(tag_filename, out sbsfilename))
-            lf.Add(sbsfilename);
+            files.Add(sbsfilename);
         }
 
         var current_texture_crc = CalculateTextureHash();
@@ -852,15 +852,15 @@ namespace Substance
 
         if (file_wrapper != null && ImagesAvailable(file_wrapper, current_texture_crc))
         {
-          var lfr = RenderedImages(file_wrapper, current_texture_crc);
-          if (lfr != null)
+          var rendered_images = RenderedImages(file_wrapper, current_texture_crc);
+          if (rendered_images != null)
           {
-            foreach (string path in lfr)
-              lf.Add(path);
+            foreach (string path in rendered_images)
+              files.Add(path);
           }
         }
 
-        return lf;
+        return files;
       }
     }
 
