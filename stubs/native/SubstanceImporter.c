@@ -440,7 +440,7 @@ static void colour(Graph *g, Output *o, unsigned char px[4]) {
   }
 }
 static void texture_size(Graph *g, int *w, int *h) {
-  int k = find_input(g, "$outputsize"), i; double v[2];
+  int k = -1, i; double v[2];
   for (i = 0; k < 0 && i < g->nin; i++) if (!strcmp(g->in[i].label, "$outputsize")) k = i;
   if (k < 0 || nums(g->in[k].val, ',', v, 2) != 2) v[0] = v[1] = 8;
   for (i = 0; i < 2; i++) v[i] = v[i] < 0 ? 0 : v[i] > 12 ? 12 : floor(v[i]);
