@@ -105,7 +105,7 @@ namespace Eto.Headless
   }
 
   /// <summary>
-  /// Eto's TableLayout keeps its rows itself; the handler keeps where each control was placed.
+  /// Eto's TableLayout keeps its rows and cells itself; the handler only keeps the scales.
   /// </summary>
   public class TableLayoutHandler : ContainerHandler<TableLayout, Control.ICallback>, TableLayout.IHandler
   {
@@ -114,16 +114,15 @@ namespace Eto.Headless
     public Size Spacing { get; set; }
     public Padding Padding { get; set; }
     public Size Dimensions { get; private set; }
-    public Dictionary<Control, Point> Cells { get; } = new Dictionary<Control, Point>();
 
     public void CreateControl(int columns, int rows) => Dimensions = new Size(columns, rows);
     public bool GetColumnScale(int column) => scaledColumns.Contains(column);
     public void SetColumnScale(int column, bool scale) { if (scale) scaledColumns.Add(column); else scaledColumns.Remove(column); }
     public bool GetRowScale(int row) => scaledRows.Contains(row);
     public void SetRowScale(int row, bool scale) { if (scale) scaledRows.Add(row); else scaledRows.Remove(row); }
-    public void Add(Control control, int x, int y) { if (control != null) Cells[control] = new Point(x, y); } // null: an empty cell
-    public void Move(Control control, int x, int y) => Add(control, x, y);
-    public void Remove(Control control) { if (control != null) Cells.Remove(control); }
+    public void Add(Control control, int x, int y) { }
+    public void Move(Control control, int x, int y) { }
+    public void Remove(Control control) { }
     public void Update() { }
   }
 }
